@@ -52,8 +52,7 @@ while (Console.ReadLine() is { } line)
     Engine.Frame(0);
     var audio = boombox.boomboxAudio;
     Console.WriteLine($"> {line}: {(audio.isPlaying ? $"playing {audio.clip!.name} at {audio.time:0.0}s" : "stopped")}");
-    Console.WriteLine($"  grab tooltip: {boombox.customGrabTooltip?.Replace("\n", " / ") ?? "none"}");
+    Console.WriteLine($"  grab tooltip: {boombox.customGrabTooltip?.Replace("\n", " / ") ?? "none"}; Q and E: {(player.equippedUsableItemQE ? "on" : "off")}");
     Console.WriteLine($"  control tips: {string.Join(" / ", HUDManager.Instance.controlTipLines)}");
-    Console.WriteLine($"  Q and E: {(player.equippedUsableItemQE ? "on" : "off")}");
 }
 return 0;

@@ -10,17 +10,14 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
     {
         public string GUID { get; } = GUID;
         public string Name { get; } = Name;
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess(string ProcessName) : Attribute;
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags) : Attribute
     {
         public enum DependencyFlags { SoftDependency = 2 }
@@ -42,16 +39,11 @@ namespace BepInEx
     public static class Paths
     {
         public static string BepInExRootPath { get; private set; } = "";
-        public static string PluginPath { get; private set; } = "";
-        public static string ConfigPath { get; private set; } = "";
+        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
+        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
 
-        // The game's folder, the one that holds BepInEx/ (the stand-in's own: BepInEx finds it itself)
-        public static void SetGamePath(string game)
-        {
-            BepInExRootPath = Path.Combine(Path.GetFullPath(game), "BepInEx");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-        }
+        // The game's folder, which holds BepInEx/ (the stand-in's own: BepInEx finds it itself)
+        public static void SetGamePath(string game) => BepInExRootPath = Path.Combine(Path.GetFullPath(game), "BepInEx");
     }
 
     public sealed class PluginInfo;
@@ -78,12 +70,17 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    // A plugin's settings, `Key = value` under `[Section]` in its file in BepInEx/config
+    // A plugin's settings, `Key = value` under `[Section]` in its file in BepInEx/config. A setting
+    // bound again is the same entry
     public sealed class ConfigFile(string path)
     {
+        private readonly Dictionary<(string, string), object> entries = new();
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            if (entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
             var entry = new ConfigEntry<T> { Value = defaultValue };
+            entries[(section, key)] = entry;
             var inSection = false;
             foreach (var line in File.Exists(path) ? File.ReadAllLines(path) : [])
             {

@@ -1,6 +1,6 @@
 // Stands in for Unity Netcode and Unity.Collections. One process holds the computers of a lobby: each
-// NetworkManager is one, and Singleton is the current one. A named message goes as bytes to the
-// receiving computer's handler, which runs with that computer current
+// NetworkManager is one, Singleton the current one. A named message goes as bytes to the receiving
+// computer's handler, which runs with that computer current
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,26 +20,25 @@ namespace Unity.Netcode
     public sealed class NetworkManager
     {
         public const ulong ServerClientId = 0;
-        // The host first, then the clients in the order they joined, the ids
-        private readonly List<NetworkManager> lobby;
+        private readonly List<NetworkManager> lobby; // by client id, the host first
+        private readonly ulong id;
 
         public static NetworkManager? Singleton { get; set; }
-        public ulong LocalClientId { get; }
-        public bool IsServer => LocalClientId == ServerClientId;
-        public IReadOnlyList<ulong> ConnectedClientsIds => lobby.Select(m => m.LocalClientId).ToList();
+        public bool IsServer => id == ServerClientId;
+        public IReadOnlyList<ulong> ConnectedClientsIds => lobby.Select(m => m.id).ToList();
         public CustomMessagingManager CustomMessagingManager { get; }
         public NetworkSpawnManager SpawnManager { get; } = new();
 
-        // A host, or, given its host, a client that joins that lobby (the stand-in's own: the game starts them)
+        // A host, or a client that joins the host's lobby (the stand-in's own: the game starts them)
         public NetworkManager(NetworkManager? host = null)
         {
             lobby = host?.lobby ?? new();
-            LocalClientId = (ulong)lobby.Count;
+            id = (ulong)lobby.Count;
             lobby.Add(this);
-            CustomMessagingManager = new(this);
+            CustomMessagingManager = new(m => lobby[(int)m], id);
         }
 
-        // Runs the action with the computer current, none leaves the current one
+        // Runs the action with the computer current, or with none the current one
         internal static void As(NetworkManager? computer, Action action)
         {
             var current = Singleton;
@@ -47,28 +46,23 @@ namespace Unity.Netcode
             try { action(); }
             finally { Singleton = current; }
         }
-
-        internal NetworkManager Member(ulong clientId) => lobby.First(m => m.LocalClientId == clientId);
     }
 
-    public sealed class CustomMessagingManager
+    public sealed class CustomMessagingManager(Func<ulong, NetworkManager> computer, ulong id)
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
 
-        private readonly NetworkManager computer;
         private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new();
-
-        internal CustomMessagingManager(NetworkManager computer) => this.computer = computer;
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
 
-        // A message nobody handles is dropped, as on the network
+        // A message that nobody handles is dropped, as on the network
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery)
         {
-            var to = computer.Member(clientId);
+            var to = computer(clientId);
             var bytes = messageStream.stream.ToArray();
             if (to.CustomMessagingManager.handlers.TryGetValue(messageName, out var handler))
-                NetworkManager.As(to, () => handler(computer.LocalClientId, new FastBufferReader(bytes)));
+                NetworkManager.As(to, () => handler(id, new FastBufferReader(bytes)));
         }
     }
 
@@ -82,7 +76,7 @@ namespace Unity.Netcode
         internal readonly MemoryStream stream = new();
         private readonly BinaryWriter writer;
 
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) => writer = new BinaryWriter(stream);
+        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) => writer = new(stream);
 
         public void WriteValueSafe(int value) => writer.Write(value);
         public void WriteValueSafe(ulong value) => writer.Write(value);
@@ -91,11 +85,9 @@ namespace Unity.Netcode
         public void Dispose() => writer.Dispose();
     }
 
-    public sealed class FastBufferReader
+    public sealed class FastBufferReader(byte[] bytes)
     {
-        private readonly BinaryReader reader;
-
-        internal FastBufferReader(byte[] bytes) => reader = new BinaryReader(new MemoryStream(bytes));
+        private readonly BinaryReader reader = new(new MemoryStream(bytes));
 
         public void ReadValueSafe(out int value) => value = reader.ReadInt32();
         public void ReadValueSafe(out ulong value) => value = reader.ReadUInt64();
@@ -106,22 +98,21 @@ namespace Unity.Netcode
     public sealed class NetworkObject : MonoBehaviour
     {
         public ulong NetworkObjectId { get; private set; }
-        public bool IsSpawned { get; private set; }
+        public bool IsSpawned => NetworkObjectId > 0;
 
-        // Spawns it on the current computer. Every computer of a lobby spawns the same objects in turn,
-        // as the host's spawns reach them, so their ids agree
+        // Spawns it on the current computer. Each computer of a lobby spawns the host's objects in
+        // the same order, so their ids agree
         public void Spawn()
         {
             var spawned = NetworkManager.Singleton!.SpawnManager.SpawnedObjects;
             NetworkObjectId = (ulong)spawned.Count + 1;
             spawned[NetworkObjectId] = this;
-            IsSpawned = true;
         }
     }
 
     public class NetworkBehaviour : MonoBehaviour
     {
         public ulong NetworkObjectId => TryGetComponent<NetworkObject>(out var o) ? o.NetworkObjectId : 0;
-        public bool IsSpawned => TryGetComponent<NetworkObject>(out var o) && o.IsSpawned;
+        public bool IsSpawned => NetworkObjectId > 0;
     }
 }

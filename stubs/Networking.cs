@@ -8,25 +8,23 @@ using NVorbis;
 
 namespace UnityEngine.Networking;
 
-public class DownloadHandler { }
-
-public sealed class DownloadHandlerAudioClip : DownloadHandler
+public sealed class DownloadHandlerAudioClip
 {
     internal AudioClip? clip;
     public bool streamAudio { get; set; }
 
-    public static AudioClip GetContent(UnityWebRequest www) => ((DownloadHandlerAudioClip)www.downloadHandler).clip!;
+    public static AudioClip GetContent(UnityWebRequest www) => www.downloadHandler.clip!;
 }
 
 public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 
 public sealed class UnityWebRequest : IDisposable
 {
-    public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
+    public enum Result { Success = 1, ConnectionError, DataProcessingError }
 
     private readonly string url;
     private readonly AudioType type;
-    public DownloadHandler downloadHandler { get; } = new DownloadHandlerAudioClip();
+    public DownloadHandlerAudioClip downloadHandler { get; } = new();
     public Result result { get; private set; }
     public string? error { get; private set; }
 
@@ -44,7 +42,7 @@ public sealed class UnityWebRequest : IDisposable
             var bytes = File.ReadAllBytes(path);
             try
             {
-                ((DownloadHandlerAudioClip)downloadHandler).clip = new AudioClip { length = Length(bytes) };
+                downloadHandler.clip = new AudioClip { length = Length(bytes) };
                 result = Result.Success;
             }
             catch (Exception e)

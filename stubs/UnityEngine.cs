@@ -1,5 +1,5 @@
-// Stands in for Unity's engine (UnityEngine): its objects, the audio that Boombox drives, and the
-// frame loop that the game runs. Engine.Frame is the stand-in's own, where the game's host runs a frame
+// Stands in for Unity's engine (UnityEngine): its objects, audio and frame loop. Engine.Frame is the
+// stand-in's own: the game runs the frames
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,20 +9,20 @@ using Unity.Netcode;
 
 namespace UnityEngine;
 
-public enum HideFlags { HideAndDontSave = 61 }
-public enum FindObjectsInactive { Include = 1 }
+public enum HideFlags { HideAndDontSave }
+public enum FindObjectsInactive { Include }
 public enum FindObjectsSortMode { None }
-public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+public enum AudioType { UNKNOWN, MPEG, OGGVORBIS, WAV }
 
 public class Object
 {
-    // The computer that was current when it was made, none for one made outside a lobby
+    // The computer current when it was made
     internal readonly NetworkManager? owner = NetworkManager.Singleton;
     public string name { get; set; } = "";
     public HideFlags hideFlags { get; set; }
 
     public static T[] FindObjectsOfType<T>() where T : Object =>
-        Engine.components.OfType<T>().Where(o => o.owner == null || o.owner == NetworkManager.Singleton).ToArray();
+        Engine.components.OfType<T>().Where(o => o.owner is null || o.owner == NetworkManager.Singleton).ToArray();
 
     public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object =>
         FindObjectsOfType<T>();
@@ -64,7 +64,7 @@ public class Component : Object
 
 public class MonoBehaviour : Component
 {
-    // Runs to its first yield now, then on in the frames once what it waits on is done
+    // Runs to its first yield, then on in the frames once what it waits on is done
     public void StartCoroutine(IEnumerator routine)
     {
         if (routine.MoveNext()) Engine.routines.Add((routine, owner));
@@ -76,7 +76,6 @@ public static class Engine
     internal static readonly List<Component> components = new();
     internal static readonly List<(IEnumerator Routine, NetworkManager? Owner)> routines = new();
 
-    // A frame: each component's Start before its first frame, every Update, then the coroutines
     public static void Frame(float seconds)
     {
         Time.unscaledDeltaTime = seconds;
@@ -94,7 +93,7 @@ public static class Engine
                 });
     }
 
-    // Unity's messages may be private: they are found by name, and run on the computer of their object
+    // Unity's messages may be private. They run on their object's computer
     internal static void Send(Component component, string message) =>
         NetworkManager.As(component.owner, () => component.GetType()
             .GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
