@@ -18,41 +18,24 @@ public sealed class DownloadHandlerAudioClip
 
 public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 
-public sealed class UnityWebRequest : IDisposable
+public sealed class UnityWebRequest(string url, AudioType type) : IDisposable
 {
     public enum Result { Success = 1, ConnectionError, DataProcessingError }
 
-    private readonly string url;
-    private readonly AudioType type;
     public DownloadHandlerAudioClip downloadHandler { get; } = new();
     public Result result { get; private set; }
     public string? error { get; private set; }
 
-    internal UnityWebRequest(string url, AudioType type)
-    {
-        this.url = url;
-        this.type = type;
-    }
-
     public UnityWebRequestAsyncOperation SendWebRequest()
     {
-        var path = Uri.UnescapeDataString(url["file:///".Length..]);
         try
         {
-            var bytes = File.ReadAllBytes(path);
-            try
-            {
-                downloadHandler.clip = new AudioClip { length = Length(bytes) };
-                result = Result.Success;
-            }
-            catch (Exception e)
-            {
-                (result, error) = (Result.DataProcessingError, $"Cannot decode the {type} audio: {e.Message}");
-            }
+            downloadHandler.clip = new AudioClip { length = Length(File.ReadAllBytes(Uri.UnescapeDataString(url["file:///".Length..]))) };
+            result = Result.Success;
         }
         catch (Exception e)
         {
-            (result, error) = (Result.ConnectionError, e.Message);
+            (result, error) = (e is IOException ? Result.ConnectionError : Result.DataProcessingError, $"{type}: {e.Message}");
         }
         return new UnityWebRequestAsyncOperation { isDone = true };
     }

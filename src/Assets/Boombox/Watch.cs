@@ -25,22 +25,23 @@ internal sealed class Watch : MonoBehaviour
         foreach (var folder in folders.Where(Directory.Exists))
         {
             var watcher = new FileSystemWatcher(folder) { IncludeSubdirectories = true };
-            watcher.Created += (_, e) => watch.Changed(e.FullPath);
-            watcher.Changed += (_, e) => watch.Changed(e.FullPath);
-            watcher.Deleted += (_, e) => watch.Changed(e.FullPath);
-            watcher.Renamed += (_, e) => watch.Changed(e.OldFullPath, e.FullPath);
+            watcher.Created += watch.Changed;
+            watcher.Changed += watch.Changed;
+            watcher.Deleted += watch.Changed;
+            watcher.Renamed += watch.Changed;
             watcher.EnableRaisingEvents = true;
             watch.watchers.Add(watcher);
         }
         return watch;
     }
 
-    // On the watcher's thread
-    private void Changed(params string[] paths)
+    // On the watcher's thread. A rename changes the old path and the new
+    private void Changed(object sender, FileSystemEventArgs e)
     {
         lock (changed)
         {
-            changed.UnionWith(paths);
+            changed.Add(e.FullPath);
+            if (e is RenamedEventArgs renamed) changed.Add(renamed.OldFullPath);
             still = 0;
         }
     }
