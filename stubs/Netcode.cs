@@ -25,6 +25,7 @@ namespace Unity.Netcode
 
         public static NetworkManager? Singleton { get; set; }
         public bool IsServer => id == ServerClientId;
+        public bool IsConnectedClient { get; set; } = true; // the setter is the stand-in's own: the game connects
         public IReadOnlyList<ulong> ConnectedClientsIds => lobby.Select(m => m.id).ToList();
         public CustomMessagingManager CustomMessagingManager { get; }
         public NetworkSpawnManager SpawnManager { get; } = new();
@@ -56,12 +57,12 @@ namespace Unity.Netcode
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
 
-        // A message that nobody handles is dropped, as on the network
+        // A message that nobody handles, or to a computer not connected, is dropped, as on the network
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery)
         {
             var to = computer(clientId);
             var bytes = messageStream.stream.ToArray();
-            if (to.CustomMessagingManager.handlers.TryGetValue(messageName, out var handler))
+            if (to.IsConnectedClient && to.CustomMessagingManager.handlers.TryGetValue(messageName, out var handler))
                 NetworkManager.As(to, () => handler(id, new FastBufferReader(bytes)));
         }
     }

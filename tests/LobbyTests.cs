@@ -18,6 +18,7 @@ public class LobbyTests
     {
         var host = new NetworkManager();
         var client = new NetworkManager(host);
+        var late = new NetworkManager(host) { IsConnectedClient = false };
         SyncedPlugin Load(NetworkManager? computer, int own)
         {
             NetworkManager.Singleton = computer;
@@ -25,13 +26,17 @@ public class LobbyTests
             plugin.Config.Bind("Lobby", "Number", 0, "").Value = own;
             return plugin;
         }
-        var (onHost, onClient, alone) = (Load(host, 7), Load(client, 3), Load(null, 5));
+        var (onHost, onClient, onLate, alone) = (Load(host, 7), Load(client, 3), Load(late, 4), Load(null, 5));
+        Engine.Frame(0);
+        late.IsConnectedClient = true; // it joins after the game has started
         Engine.Frame(0);
 
         Assert.Equal(5, alone.Number.Value);
         Assert.Equal(3, onClient.Number.Value); // out of the lobby
         NetworkManager.Singleton = client;
         Assert.Equal(7, onClient.Number.Value);
+        NetworkManager.Singleton = late;
+        Assert.Equal(7, onLate.Number.Value);
         NetworkManager.Singleton = host;
         Assert.Equal(7, onHost.Number.Value);
         NetworkManager.Singleton = null;

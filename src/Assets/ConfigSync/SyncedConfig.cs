@@ -43,7 +43,7 @@ public sealed class SyncedConfig : MonoBehaviour
     private void Update()
     {
         var net = NetworkManager.Singleton;
-        if (net == null || !joined.Add(net)) return;
+        if (net == null || !net.IsConnectedClient || !joined.Add(net)) return;
 
         net.CustomMessagingManager.RegisterNamedMessageHandler(message, Received);
         if (net.IsServer) return;
